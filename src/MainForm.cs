@@ -893,6 +893,7 @@ namespace Mobile_Setup
 					/* try to contact the printer, using this settings */
 					TCP_socket.Connect(TCP_endpoint);
 					TCP_stream = new NetworkStream(TCP_socket);
+					TCP_stream.ReadTimeout = 3000;		// as for the serial port: a printer that does not answer is not waited for
 				}
 				catch
 				{
@@ -1231,6 +1232,7 @@ namespace Mobile_Setup
 			catch
 			{
 				MessageBox.Show("Error: GUI Unable to create new file.");
+				return;
 			}
 			MessageBox.Show("Successfully saved " + filename); 
 
