@@ -129,9 +129,9 @@ namespace Mobile_Setup.Stubs
 			}
 			else if (rest == "+" || rest == "-" || rest.StartsWith(":"))
 			{
-				if (id == "11" && rest != ":")
-					Darkness += rest == "+" ? 1 : rest == "-" ? -1 : 0;
-				if (id == "12" && rest.StartsWith(":"))
+				if (id == "11" && rest.Length == 1)
+					Darkness += rest == "+" ? 1 : -1;
+				else if (id == "12" && rest.StartsWith(":"))
 					FileName = rest.Substring(1);
 				Send(link, "\x0B<" + id + ":" + Item(id) + "\n");
 			}

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using Mobile_Setup;
 using Mobile_Setup.Stubs;
 using Xunit;
 
@@ -54,7 +53,7 @@ namespace Mobile_Setup.Tests
 			closer.Dispose();
 			if (form != null && !form.IsDisposed)
 			{
-				SetField("gui_state", State.CONNECT);
+				form.gui_state = State.CONNECT;
 				form.Close();
 			}
 			foreach (Process link in links)
@@ -97,11 +96,6 @@ namespace Mobile_Setup.Tests
 		T Field<T>(string name)
 		{
 			return (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-		}
-
-		void SetField(string name, object value)
-		{
-			typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public).SetValue(form, value);
 		}
 
 		void Click(string button)
