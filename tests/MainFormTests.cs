@@ -64,14 +64,13 @@ namespace Mobile_Setup.Tests
 		}
 
 		// starts the program's window, with cfg.txt pointing at the stand-in printer unless told otherwise
-		MainForm Start(bool pointAtPrinter = true)
+		void Start(bool pointAtPrinter = true)
 		{
 			if (pointAtPrinter)
 				SetCfg(15, "127.0.0.1", 16, port.ToString(), 1, Path.Combine(folder, "ttyCable"), 8, Path.Combine(folder, "ttyBluetooth"));
 			form = new MainForm();
 			form.Show();
 			Application.DoEvents();
-			return form;
 		}
 
 		// sets lines of cfg.txt (written with defaults if not there): line number, value, ...
@@ -135,12 +134,11 @@ namespace Mobile_Setup.Tests
 			Assert.True(condition());
 		}
 
-		MainForm Linked()
+		void Linked()
 		{
 			Start();
 			Click("btnWiFi");
 			Assert.Equal(TopMenu, Items());
-			return form;
 		}
 
 		[Fact]
