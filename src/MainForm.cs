@@ -711,7 +711,7 @@ namespace Mobile_Setup
 				}
 				catch
 				{
-					end_of_text = true;
+					disconnect();
 					return;
 				}
 
@@ -998,6 +998,8 @@ namespace Mobile_Setup
 				{
 					char return_value = '0';
 					return_value = (char)TCP_stream.ReadByte();
+					if (return_value == '\uffff')		// ReadByte gave -1: the printer closed the connection
+						throw new EndOfStreamException();
 					return return_value;
 				}
 				else
@@ -1016,7 +1018,7 @@ namespace Mobile_Setup
 				{
 					disconnect();
 				}
-				return '\0';
+				throw;
 			}
 		}
 

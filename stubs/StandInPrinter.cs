@@ -16,6 +16,7 @@ namespace Mobile_Setup.Stubs
 		public int Darkness = 10;
 		public string FileName = "PRINTER.CFG";
 		public bool Silent;
+		public bool HangsUp;		// closes the link at the next byte it reads
 		public int TestPages;
 		TcpListener listener;
 
@@ -88,6 +89,8 @@ namespace Mobile_Setup.Stubs
 			{
 				if (Silent)
 					continue;
+				if (HangsUp)
+					return;
 				if (command != null)
 				{
 					if (b != '\n')

@@ -290,6 +290,34 @@ namespace Mobile_Setup.Tests
 			Assert.Equal(new[] { "Printer not responding.", "Printer not responding." }, messages);
 		}
 
+		// clicks as Click does, and fails if the program does not come back by itself within 10 s; then it ends a
+		// hung read loop: a read that fails with the connect panel's state disconnects
+		void ClickThatReturns(string button)
+		{
+			bool rescued = false;
+			using (new System.Threading.Timer(delegate { rescued = true; form.gui_state = State.CONNECT; form.TCP_stream.Close(); }, null, 10000, Timeout.Infinite))
+				Click(button);
+			Assert.False(rescued);
+		}
+
+		[Fact]
+		public void PrinterStopsAnsweringOrHangsUpWhileLinked_BackOnTheConnectPanel()
+		{
+			Linked();
+			printer.Silent = true;
+			Choose("Setup");
+			ClickThatReturns("btnSelect");
+			Assert.True(OnConnectPanel());
+			printer.Silent = false;
+			Click("btnWiFi");
+			Assert.Equal(TopMenu, Items());
+			printer.HangsUp = true;
+			Choose("Setup");
+			ClickThatReturns("btnSelect");
+			Assert.True(OnConnectPanel());
+			Assert.Empty(messages);
+		}
+
 		[Fact]
 		public void OpenMenuItem_WithSelectOrEnterShowsItsSubmenu()
 		{
