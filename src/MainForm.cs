@@ -788,12 +788,13 @@ namespace Mobile_Setup
 					{
 						if (!is_plain_file_name(filename))
 							throw new ArgumentException("filename");
-						StreamReader sr = new StreamReader(filename);
-						while (!sr.EndOfStream)
+						using (StreamReader sr = new StreamReader(filename))
 						{
-							send_bytes((byte)sr.Read());
+							while (!sr.EndOfStream)
+							{
+								send_bytes((byte)sr.Read());
+							}
 						}
-						sr.Close();
 						MessageBox.Show("Settings sent to printer.");
 					}
 					catch
@@ -850,7 +851,7 @@ namespace Mobile_Setup
 							{
 								continue;
 							}
-							else
+							else if (char_ctr < 40)		// a longer line is cut to the buffer
 							{
 								text_buffer[char_ctr] = c;
 								char_ctr++;
@@ -875,8 +876,9 @@ namespace Mobile_Setup
 				{
 					/* try to parse current IP setting */
 					IPAddress ipAddress = IPAddress.Parse(WIFIIPAddr);
-					int portnumber = System.Convert.ToInt16(WIFIPort);
+					int portnumber = System.Convert.ToUInt16(WIFIPort);
 					TCP_endpoint = new IPEndPoint(ipAddress, portnumber);
+					TCP_socket.Close();		// the last connection's socket, or one that never connected
 					TCP_socket = new System.Net.Sockets.Socket(TCP_endpoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 				}
 				catch
@@ -1036,7 +1038,7 @@ namespace Mobile_Setup
 						text_buffer[buffer_index] = '\0';
 						waitchar = false;
 					}
-					else
+					else if (buffer_index < 39)		// a longer line is cut to the buffer
 						buffer_index++;
 				}
 				return (new string(text_buffer));
@@ -1220,6 +1222,8 @@ namespace Mobile_Setup
 				catch
 				{
 					MessageBox.Show("Error: GUI Unable to write to file.");
+					filehandle.Close();
+					return;
 				}
 				try
 				{
@@ -1229,6 +1233,7 @@ namespace Mobile_Setup
 				catch
 				{
 					MessageBox.Show("Error: GUI Unable to save file.");
+					return;
 				}
 			}
 			catch

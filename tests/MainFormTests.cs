@@ -34,7 +34,7 @@ namespace Mobile_Setup.Tests
 			Directory.SetCurrentDirectory(folder);
 			while (port == 0)
 			{
-				try { port = printer.Listen(next_port++); }	// MainForm takes a port up to 32767 (ToInt16)
+				try { port = printer.Listen(next_port++); }
 				catch (System.Net.Sockets.SocketException) { }
 			}
 			closer.Interval = 100;
