@@ -998,8 +998,7 @@ namespace Mobile_Setup
 			{
 				if (comm_method == 'T')
 				{
-					char return_value = '0';
-					return_value = (char)TCP_stream.ReadByte();
+					char return_value = (char)TCP_stream.ReadByte();
 					if (return_value == '\uffff')		// ReadByte gave -1: the printer closed the connection
 						throw new EndOfStreamException();
 					return return_value;
@@ -1066,7 +1065,7 @@ namespace Mobile_Setup
 		}
 		void send_bytes(byte tx)
 		{
-			byte[] tx_bytes = new byte[2];
+			byte[] tx_bytes = new byte[1];
 			tx_bytes[0] = tx;
 			if ((comm_method == 'T') && (TCP_socket.Connected))
 				TCP_stream.Write(tx_bytes, 0, 1);
