@@ -697,7 +697,7 @@ namespace Mobile_Setup
 		private void parse_response()
 		{
 			char c;
-			bool toggle_index = false;	// this variable is used to toggle between reads to [] brackets
+			bool reading_text = false;	// true while an entry's text, after its '<id:', is being read
 
 			printer_ready = false;
 
@@ -813,8 +813,8 @@ namespace Mobile_Setup
 					if (c == ':')
 					{
 						char_ctr = 0;
-						toggle_index = true;
-						while (toggle_index == true)
+						reading_text = true;
+						while (reading_text == true)
 						{
 							c = get_next_byte();
 							if (c == '\n')	// line feed
@@ -832,7 +832,7 @@ namespace Mobile_Setup
 									listLinked.Items[list_ctr] = text_list[list_ctr];
 									listLinked.EndUpdate();
 									listLinked.Refresh();
-									toggle_index = false;
+									reading_text = false;
 									end_of_text = true;
 									printer_ready = true;
 									line_update_mode = false;
@@ -845,7 +845,7 @@ namespace Mobile_Setup
 										listLinked.Items[list_ctr] = text_list[list_ctr];
 									list_ctr++;
 								}
-								toggle_index = false;
+								reading_text = false;
 							}
 							else if (c == '\r')	// carrage return
 							{
@@ -856,7 +856,7 @@ namespace Mobile_Setup
 								text_buffer[char_ctr] = c;
 								char_ctr++;
 							}
-						}//while (toggle_index == true)
+						}//while (reading_text == true)
 					}//if (c == ':')
 				}//if (c == '<')
 			}//while (end_of_text == false)
