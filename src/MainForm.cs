@@ -820,7 +820,7 @@ namespace Mobile_Setup
 							if (c == '\n')	// line feed
 							{
 								/* clear text buffer first before receiving new data */
-								while (char_ctr < 40)
+								while (char_ctr < text_buffer.Length)
 								{
 									text_buffer[char_ctr] = '\0';
 									char_ctr++;
@@ -851,7 +851,7 @@ namespace Mobile_Setup
 							{
 								continue;
 							}
-							else if (char_ctr < 40)		// a longer line is cut to the buffer
+							else if (char_ctr < text_buffer.Length)		// a longer line is cut to the buffer
 							{
 								text_buffer[char_ctr] = c;
 								char_ctr++;
@@ -1037,7 +1037,7 @@ namespace Mobile_Setup
 						text_buffer[buffer_index] = '\0';
 						waitchar = false;
 					}
-					else if (buffer_index < 39)		// a longer line is cut to the buffer
+					else if (buffer_index < text_buffer.Length - 1)		// a longer line is cut to the buffer
 						buffer_index++;
 				}
 				return (new string(text_buffer));
